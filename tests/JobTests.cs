@@ -60,6 +60,7 @@ namespace GroundControl.WebSetup.Tests
         public JobTests(ReleaseServerFixture server)
         {
             _server = server;
+            Directory.CreateDirectory(DownloadDir);
             foreach (string file in Directory.GetFiles(server.Releases)) { File.Delete(file); }
         }
 
@@ -107,7 +108,7 @@ namespace GroundControl.WebSetup.Tests
         public void SuccessfulRunDeletesOlderSetups()
         {
             _server.Publish("2.4.1", 1 << 20);
-            string old = Path.Combine(Directory.CreateDirectory(DownloadDir).FullName, "GroundControl-1.0.0-Setup.exe");
+            string old = Path.Combine(DownloadDir, "GroundControl-1.0.0-Setup.exe");
             File.WriteAllText(old, "MZ");
             using (var form = SetupForms.Create()) { Assert.Null(SetupForms.Call(form, "Run")); }
             Assert.False(File.Exists(old));

@@ -95,7 +95,7 @@ static class ReleaseServer
         while ((b = s.ReadByte()) >= 0) {
             head.Append((char)b);
             if (head.Length >= 4 && head.ToString(head.Length - 4, 4) == "\r\n\r\n") {
-                return head.ToString(0, head.ToString().IndexOf('\r'));
+                return head.ToString().Split('\r')[0];
             }
         }
         return null;
