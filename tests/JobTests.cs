@@ -12,7 +12,7 @@ namespace GroundControl.WebSetup.Tests
     // reached as the program reaches it: through http_proxy, set before the first request.
     public sealed class ReleaseServerFixture : IDisposable
     {
-        static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         public readonly string Root = Path.Combine(Path.GetTempPath(), "GroundControl-WebSetup-Tests-" + Guid.NewGuid().ToString("N"));
         readonly Process _server;
 
@@ -24,12 +24,14 @@ namespace GroundControl.WebSetup.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         }
 
-        public static Process Start(string program, params string[] args)
+        public static ProcessStartInfo Command(string program, params string[] args)
         {
-            return Process.Start(new ProcessStartInfo(program, string.Join(" ", args.Select(a => "\"" + a + "\""))) {
+            return new ProcessStartInfo(program, string.Join(" ", args.Select(a => "\"" + a + "\""))) {
                 UseShellExecute = false, RedirectStandardOutput = true
-            });
+            };
         }
+
+        static Process Start(string program, params string[] args) { return Process.Start(Command(program, args)); }
 
         public string Releases { get { return Path.Combine(Root, "releases"); } }
 
@@ -80,7 +82,7 @@ namespace GroundControl.WebSetup.Tests
             _server.Publish("1.9.0", 1 << 20);
             _server.Publish("2.4.1", 1 << 20);
             string tmp = Directory.CreateDirectory(Path.Combine(_server.Root, "tmp")).FullName;
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GroundControl.WebSetup.exe") + "\"") { UseShellExecute = false };
+            ProcessStartInfo psi = ReleaseServerFixture.Command("mono", Path.Combine(ReleaseServerFixture.Bin, "GroundControl.WebSetup.exe"));
             psi.EnvironmentVariables["TMPDIR"] = tmp;
             using (Process setup = Process.Start(psi)) {
                 bool exited = setup.WaitForExit(60000);

@@ -77,11 +77,12 @@ static class ReleaseServer
     static string ReleaseJson()
     {
         string newest = null;
+        Version highest = null;
         foreach (string file in Directory.GetFiles(_releases, Prefix + "*" + Suffix)) {
             string name = Path.GetFileName(file);
             string version = name.Substring(Prefix.Length, name.Length - Prefix.Length - Suffix.Length);
             Version parsed;
-            if (Version.TryParse(version, out parsed) && (newest == null || parsed > Version.Parse(newest))) { newest = version; }
+            if (Version.TryParse(version, out parsed) && (highest == null || parsed > highest)) { highest = parsed; newest = version; }
         }
         return newest == null ? "{\"ok\":false}"
             : "{\"ok\":true,\"version\":\"" + newest + "\",\"setup_url\":\"https://downloads.example/releases/" + Prefix + newest + Suffix + "\"}";
