@@ -305,7 +305,7 @@ namespace GroundControl.WebSetup
                 using (FileStream fs = fi.OpenRead()) {
                     int first = fs.ReadByte();
                     int second = fs.ReadByte();
-                    return first == (int)'M' && second == (int)'Z';
+                    return first == 'M' && second == 'Z';
                 }
             }
 
@@ -367,7 +367,7 @@ namespace GroundControl.WebSetup
             void Post(Action action)
             {
                 if (!IsHandleCreated || IsDisposed) { return; }
-                try { BeginInvoke((Delegate)action); }
+                try { BeginInvoke(action); }
                 catch (InvalidOperationException) { /* handle gone */ }
             }
         }
