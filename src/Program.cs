@@ -202,22 +202,22 @@ namespace GroundControl.WebSetup
                 return true;
             }
 
-            static bool IsAllowedSetupUrl(string url, string version, out string error)
+            static bool IsAllowedSetupUrl(string url, string version, out string badUrl)
             {
-                error = null;
+                badUrl = null;
                 Uri u;
-                if (!Uri.TryCreate(url, UriKind.Absolute, out u)) { error = url ?? ""; return false; }
+                if (!Uri.TryCreate(url, UriKind.Absolute, out u)) { badUrl = url ?? ""; return false; }
 
                 if (!string.Equals(u.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) ||
                     !string.Equals(u.Host, "downloads.example", StringComparison.OrdinalIgnoreCase) ||
                     !string.IsNullOrEmpty(u.UserInfo) || !string.IsNullOrEmpty(u.Query) || !string.IsNullOrEmpty(u.Fragment)) {
                     // Do not echo query/fragment/credentials back into the UI.
-                    error = u.GetLeftPart(UriPartial.Path);
+                    badUrl = u.GetLeftPart(UriPartial.Path);
                     return false;
                 }
                 string expected = "/releases/GroundControl-" + version + "-Setup.exe";
                 if (!string.Equals(u.AbsolutePath, expected, StringComparison.Ordinal)) {
-                    error = u.AbsolutePath;
+                    badUrl = u.AbsolutePath;
                     return false;
                 }
                 return true;
